@@ -35,15 +35,15 @@ namespace PGDBconverterExe
                     }
 
                     // for migrated gdal and proj libraries to new locations
-                    string sGDALData = GdalPath + @"\gdal-data";
+                    string sGDALData = Path.Combine(GdalPath, "gdal-data");
                     Environment.SetEnvironmentVariable("GDAL_DATA", sGDALData);
                     Gdal.SetConfigOption("GDAL_DATA", sGDALData);
 
-                    string sGDALDriverPath = GdalPath + @"\gdalplugins";
+                    string sGDALDriverPath = Path.Combine(GdalPath, "gdalplugins");
                     Environment.SetEnvironmentVariable("GDAL_DRIVER_PATH", sGDALDriverPath);
                     Gdal.SetConfigOption("GDAL_DRIVER_PATH", sGDALDriverPath);
 
-                    string sPROJLib = GdalPath + @"\projlib";
+                    string sPROJLib = Path.Combine(GdalPath, "projlib");
                     Environment.SetEnvironmentVariable("PROJ_LIB", sPROJLib);
                     Gdal.SetConfigOption("PROJ_LIB", sPROJLib);
                     // PROJ searches this path directly, so the setting applies even where the
