@@ -259,8 +259,8 @@ namespace PGDBconverterExe
                         // copy geometry from osgeo_feature_in to osgeo_feature_out
                         if (table == false)
                         {
-                            // geometry with Z and M values is passed through
-                            // a zero distance buffer before it is written
+                            // geometry with Z and M values is written as it is; a zero distance
+                            // buffer would drop Z and M and turn points and lines into empty polygons
                             wkbGeometryType geomtype = osgeo_feature_geometry.GetGeometryType();
                             if (geomtype == wkbGeometryType.wkbMultiPolygonZM ||
                                 geomtype == wkbGeometryType.wkbPolygonZM ||
@@ -269,9 +269,6 @@ namespace PGDBconverterExe
                                 geomtype == wkbGeometryType.wkbPointZM ||
                                 geomtype == wkbGeometryType.wkbMultiPointZM)
                             {
-                                // Buffering here runs on every Z and M geometry, valid or not,
-                                // before it is set on the output feature.
-                                osgeo_feature_geometry = osgeo_feature_geometry.Buffer(0.0, 30);
                                 osgeo_feature_out.SetGeometry(osgeo_feature_geometry);
                             }
                             else

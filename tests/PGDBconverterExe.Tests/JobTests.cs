@@ -49,11 +49,12 @@ public class JobTests
         Assert.DoesNotContain("OBJECTID (", all);
         Assert.Contains("  OWNER (String) = bowtie\n  MULTIPOLYGON", all);
         Assert.Contains("  ACRES (String) = 123456", all);
+        Assert.Contains("OGRFeature(Gauges):1\n  POINT ZM (5 6 7 8)", all);
         Assert.Contains("v (Integer) = 1", Read(gdb, "-dialect", "SQLite", "-sql", "SELECT ST_IsValid(SHAPE) AS v FROM Parcels"));
         string wells = Read(gdb, "-so", "Wells");
         Assert.Contains("Geometry: Point", wells);
         Assert.Contains("ID[\"EPSG\",4326]", wells);
-        Assert.EndsWith("\nLayer: Wells (Point)\nLayer: Parcels (Multi Polygon)\nLayer: Owners (None)\n", Read(gdb));
+        Assert.EndsWith("\nLayer: Wells (Point)\nLayer: Parcels (Multi Polygon)\nLayer: Gauges (3D Measured Point)\nLayer: Owners (None)\n", Read(gdb));
     }
 
     [Fact]
@@ -61,7 +62,7 @@ public class JobTests
     {
         string gdb = Output("odbc.gdb");
         Assert.Equal(1, Convert("ODBC:DRIVER=SQLite3;Database=" + Db, gdb, Gdal));
-        Assert.EndsWith("\nLayer: Wells (None)\nLayer: Parcels (None)\nLayer: Owners (None)\n", Read(gdb));
+        Assert.EndsWith("\nLayer: Wells (None)\nLayer: Parcels (None)\nLayer: Owners (None)\nLayer: Gauges (None)\n", Read(gdb));
         Assert.Contains("  ACRES (Integer) = 123456", Read(gdb, "-al"));
     }
 
