@@ -78,13 +78,17 @@ namespace PGDBconverterExe
             if (Directory.Exists(args[1])) return 0;
 
             // create file geodatabase file
-            DataSource outputDataSource = Ogr.GetDriverByName("FileGDB").CreateDataSource(args[1], new string[] { });
+            DataSource outputDataSource = Ogr.GetDriverByName("FileGDB")?.CreateDataSource(args[1], new string[] { });
+            if (outputDataSource == null) return 10;
 
             // try to open as personnel geodatabase using OGR PGeo driver
-            DataSource inputDataSource = Ogr.GetDriverByName("PGeo").Open(args[0], 0);
+            DataSource inputDataSource = Ogr.GetDriverByName("PGeo")?.Open(args[0], 0);
 
             // if could not open as a personnel geodatabase, open as ODBC connection
-            if (inputDataSource == null) inputDataSource = Ogr.GetDriverByName("ODBC").Open(args[0], 0);
+            if (inputDataSource == null) inputDataSource = Ogr.GetDriverByName("ODBC")?.Open(args[0], 0);
+
+            // neither driver opened the input: set-up failed
+            if (inputDataSource == null) return 10;
 
             // set for progress
             int a, i = inputDataSource.GetLayerCount();

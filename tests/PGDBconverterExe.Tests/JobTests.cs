@@ -84,5 +84,7 @@ public class JobTests
         Assert.Equal(10, Convert("PGeo:DRIVER=SQLite3;Database=" + Db, gdb));
         Assert.Equal(10, Convert("PGeo:DRIVER=SQLite3;Database=" + Db, gdb, noProj));
         Assert.False(Directory.Exists(gdb));
+        Assert.Equal(10, Convert(Output("missing.mdb"), Output("missing.gdb"), Gdal));
+        Assert.Equal(10, Convert("PGeo:DRIVER=SQLite3;Database=" + Db, Output("nodir/out.gdb"), Gdal));
     }
 }
