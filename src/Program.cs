@@ -143,8 +143,9 @@ namespace PGDBconverterExe
                     // call to copy input attributes and feature to output
                     if (!CopyLayer(inputDataLayer, outputDataLayer, false))
                     {
-                        // Returning here leaves the output partly written and its data sources
-                        // undisposed.
+                        // Closing both data sources writes what was copied so far to the output.
+                        outputDataSource.Dispose();
+                        inputDataSource.Dispose();
                         return 2;
                     }
                 }
@@ -157,6 +158,8 @@ namespace PGDBconverterExe
                     // call to copy input attributes and feature to output
                     if (!CopyLayer(inputDataLayer, outputDataLayer, true))
                     {
+                        outputDataSource.Dispose();
+                        inputDataSource.Dispose();
                         return 2;
                     }
                 }
