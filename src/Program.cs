@@ -266,22 +266,7 @@ namespace PGDBconverterExe
                         // copy geometry from osgeo_feature_in to osgeo_feature_out
                         if (table == false)
                         {
-                            // geometry with Z and M values is written as it is; a zero distance
-                            // buffer would drop Z and M and turn points and lines into empty polygons
-                            wkbGeometryType geomtype = osgeo_feature_geometry.GetGeometryType();
-                            if (geomtype == wkbGeometryType.wkbMultiPolygonZM ||
-                                geomtype == wkbGeometryType.wkbPolygonZM ||
-                                geomtype == wkbGeometryType.wkbLineStringZM ||
-                                geomtype == wkbGeometryType.wkbMultiLineStringZM ||
-                                geomtype == wkbGeometryType.wkbPointZM ||
-                                geomtype == wkbGeometryType.wkbMultiPointZM)
-                            {
-                                osgeo_feature_out.SetGeometry(osgeo_feature_geometry);
-                            }
-                            else
-                            {
-                                osgeo_feature_out.SetGeometry(osgeo_feature_geometry);
-                            }
+                            osgeo_feature_out.SetGeometry(osgeo_feature_geometry);
                         }
 
                         // for each desired column, set the attribute to output
