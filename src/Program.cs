@@ -153,7 +153,7 @@ namespace PGDBconverterExe
                 {
                     // create table
                     Layer outputDataLayer = outputDataSource.CreateLayer(sTableName,
-                        (SpatialReference)null, wkbGeometryType.wkbNone, new string[] { });
+                        null, wkbGeometryType.wkbNone, new string[] { });
 
                     // call to copy input attributes and feature to output
                     if (!CopyLayer(inputDataLayer, outputDataLayer, true))
@@ -218,7 +218,7 @@ namespace PGDBconverterExe
 
                     // The second argument asks OGR to approximate the field when the driver cannot
                     // create it exactly.
-                    newLayer.CreateField(fd, 1); ;
+                    newLayer.CreateField(fd, 1);
                 }
 
                 // reset to first feature
