@@ -273,11 +273,10 @@ namespace PGDBconverterExe
                         for (int col = 0; col < addColumnNames.Count; col++)
                         {
                             // copy attribute from osgeo_feature_in to osgeo_feature_out
-                            string s = addColumnNames.GetByIndex(col).ToString();
                             // Values are read and written as strings, leaving the conversion back
                             // to the column type to OGR; a 64 bit value that does not fit the 32
                             // bit output column cannot be stored as is.
-                            s = osgeo_feature_in.GetFieldAsString(addColumnNames.GetKey(col).ToString());
+                            string s = osgeo_feature_in.GetFieldAsString(addColumnNames.GetKey(col).ToString());
                             osgeo_feature_out.SetField(addColumnNames.GetByIndex(col).ToString(), s);
                         }
 
